@@ -88,8 +88,8 @@ namespace DpsMeter.Net
                 {
                     // Only the protocol decides compatibility. A different version with the same
                     // protocol raises no issue.
-                    if (hello.Protocol != MeterNetwork.Protocol)
-                        _issues.Add(name + " has " + VersionText(hello.Version, "an older or newer DPS Meter") + ", which cannot talk to your " + DpsMeterPlugin.PluginVersion + ": they will not see the meter.");
+                    if (hello.Protocol != MeterSnapshotMessage.Protocol)
+                        _issues.Add(name + " has " + VersionText(hello.Version, "an older or newer DPS Meter") + ", which cannot talk to your " + DpsMeterPlugin.Version + ": they will not see the meter.");
                     continue;
                 }
                 if (now - since > Grace)
@@ -102,7 +102,7 @@ namespace DpsMeter.Net
             // The first pass while connected starts the Grace timer for the host's data.
             if (_connectedSince < 0f) _connectedSince = Time.unscaledTime;
             if (MeterNetwork.VersionMismatch)
-                _issues.Add("The host runs a different DPS Meter version than your " + DpsMeterPlugin.PluginVersion + ": you will not see the meter.");
+                _issues.Add("The host runs a different DPS Meter version than your " + DpsMeterPlugin.Version + ": you will not see the meter.");
             else if (!MeterNetwork.HasRemoteData && Time.unscaledTime - _connectedSince > Grace)
                 _issues.Add("The host does not have DPS Meter: nobody will see the meter.");
         }
@@ -118,7 +118,7 @@ namespace DpsMeter.Net
             if (lobby == null || !lobby.IsValid) { _publishedLobby = 0; return; }
             if (_publishedLobby != lobby.CurrentLobby)
             {
-                lobby.SetMemberData(LobbyKey, ((int)MeterNetwork.Protocol) + "|" + DpsMeterPlugin.PluginVersion);
+                lobby.SetMemberData(LobbyKey, ((int)MeterSnapshotMessage.Protocol) + "|" + DpsMeterPlugin.Version);
                 _publishedLobby = lobby.CurrentLobby;
             }
             ulong mine = steam.SteamId;
@@ -137,8 +137,8 @@ namespace DpsMeter.Net
                 // compatible mod.
                 if (parts == null || parts.Length < 2)
                     _issues.Add(who + ": no DPS Meter 0.8 or newer found." + (iAmHost ? " With an older version or none they will not see the meter." : " With an older version or none you will not see the meter."));
-                else if (parts[0] != ((int)MeterNetwork.Protocol).ToString())
-                    _issues.Add(who + " has DPS Meter " + parts[1] + ", which cannot talk to your " + DpsMeterPlugin.PluginVersion + (iAmHost ? ": they" : ": you") + " will not see the meter.");
+                else if (parts[0] != ((int)MeterSnapshotMessage.Protocol).ToString())
+                    _issues.Add(who + " has DPS Meter " + parts[1] + ", which cannot talk to your " + DpsMeterPlugin.Version + (iAmHost ? ": they" : ": you") + " will not see the meter.");
             }
         }
 

@@ -6,7 +6,6 @@ using System.Text;
 using BepInEx.Logging;
 using DpsMeter.Net;
 using DpsMeter.Tracking;
-using DpsMeter.UI;
 using RoR2;
 using UnityEngine;
 
@@ -183,7 +182,7 @@ namespace DpsMeter.Reporting
         {
             StringBuilder sb = new StringBuilder(4096);
             sb.Append("{\"format\":").Append(Format)
-                .Append(",\"mod\":").Append(Str(DpsMeterPlugin.PluginVersion))
+                .Append(",\"mod\":").Append(Str(DpsMeterPlugin.Version))
                 .Append(",\"startedUtc\":").Append(Str(_runStartUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)))
                 .Append(",\"stages\":[");
             // Each entry in _stages is already a complete JSON object. Here they are only joined
@@ -199,7 +198,7 @@ namespace DpsMeter.Reporting
             HashSet<uint> here = new HashSet<uint>();
             foreach (MeterView.PlayerView pv in MeterNetwork.View.Players)
             {
-                MeterView.ScopeView bo = pv.Scopes[(int)GraphScope.Bosses];
+                MeterView.ScopeView bo = pv.Scopes[(int)DamageScope.TeleporterBoss];
                 // A boss total recorded on another stage is not this stage's fight.
                 if (bo.Total <= 0f || bo.StageIndex != _stage) continue;
                 // Exact equality on purpose: an unchanged total is the same fight, and any change
@@ -229,8 +228,8 @@ namespace DpsMeter.Reporting
             bool any = false;
             foreach (MeterView.PlayerView pv in MeterNetwork.View.Players)
             {
-                MeterView.ScopeView mobs = pv.Scopes[(int)GraphScope.Mobs];
-                MeterView.ScopeView bosses = pv.Scopes[(int)GraphScope.Bosses];
+                MeterView.ScopeView mobs = pv.Scopes[(int)DamageScope.Mobs];
+                MeterView.ScopeView bosses = pv.Scopes[(int)DamageScope.TeleporterBoss];
                 bool boss = bossHere.Contains(pv.NetId);
                 // A player is left out only when mobs, boss and taken are all empty.
                 if (mobs.Total <= 0f && !boss && pv.TakenTotal <= 0f) continue;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DpsMeter.Net;
 using DpsMeter.Tracking;
-using DpsMeter.UI;
 
 namespace DpsMeter.Reporting
 {
@@ -38,12 +37,12 @@ namespace DpsMeter.Reporting
             {
                 bool boss = bossHere.Contains(pv.NetId);
                 // Unlike the export, damage taken alone does not put a player on the graph.
-                if (pv.Scopes[(int)GraphScope.Mobs].Total <= 0f && !boss) continue;   // nothing here, not even a boss
+                if (pv.Scopes[(int)DamageScope.Mobs].Total <= 0f && !boss) continue;   // nothing here, not even a boss
                 // A new PlayerView with its own row lists, so the place does not share lists with
                 // the live view.
                 MeterView.PlayerView copy = new MeterView.PlayerView { NetId = pv.NetId, Name = pv.Name };
-                CopyScope(pv.Scopes[(int)GraphScope.Mobs], copy.Scopes[(int)GraphScope.Mobs]);
-                if (boss) CopyScope(pv.Scopes[(int)GraphScope.Bosses], copy.Scopes[(int)GraphScope.Bosses]);   // the bosses scope view is THIS place's boss fight
+                CopyScope(pv.Scopes[(int)DamageScope.Mobs], copy.Scopes[(int)DamageScope.Mobs]);
+                if (boss) CopyScope(pv.Scopes[(int)DamageScope.TeleporterBoss], copy.Scopes[(int)DamageScope.TeleporterBoss]);   // the bosses scope view is THIS place's boss fight
                 place.Players.Add(copy);
             }
             // A place where nobody dealt damage gets no bar.
@@ -70,13 +69,13 @@ namespace DpsMeter.Reporting
                     }
                     // Both modes accumulate into the Mobs scope, so in Both a source used on mobs
                     // and on bosses ends up as one row.
-                    if (mode != Mode.Boss) Merge(pv.Scopes[(int)GraphScope.Mobs], acc.Scopes[(int)GraphScope.Mobs], sources[pv.NetId], carriers[pv.NetId]);
-                    if (mode != Mode.Mobs) Merge(pv.Scopes[(int)GraphScope.Bosses], acc.Scopes[(int)GraphScope.Mobs], sources[pv.NetId], carriers[pv.NetId]);
+                    if (mode != Mode.Boss) Merge(pv.Scopes[(int)DamageScope.Mobs], acc.Scopes[(int)DamageScope.Mobs], sources[pv.NetId], carriers[pv.NetId]);
+                    if (mode != Mode.Mobs) Merge(pv.Scopes[(int)DamageScope.TeleporterBoss], acc.Scopes[(int)DamageScope.Mobs], sources[pv.NetId], carriers[pv.NetId]);
                 }
             List<MeterView.PlayerView> list = new List<MeterView.PlayerView>(byPlayer.Count);
             foreach (KeyValuePair<uint, MeterView.PlayerView> kv in byPlayer)
             {
-                MeterView.ScopeView sv = kv.Value.Scopes[(int)GraphScope.Mobs];
+                MeterView.ScopeView sv = kv.Value.Scopes[(int)DamageScope.Mobs];
                 // For example, in Boss mode a player with no boss fights in any place is dropped.
                 if (sv.Total <= 0f) continue;   // nothing in the picked mode for this player
                 sv.Sources.AddRange(sources[kv.Key].Values);

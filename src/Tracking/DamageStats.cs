@@ -4,26 +4,6 @@ using UnityEngine;
 
 namespace DpsMeter.Tracking
 {
-    public static class DamageScopeNames
-    {
-        public static string Display(DamageScope s) => s == DamageScope.Mobs ? "Mobs" : "Boss";
-        public static string Display(ViewMode m) => m switch
-        {
-            ViewMode.Mobs => "Mobs",
-            ViewMode.Boss => "Boss",
-            _ => "Taken",
-        };
-        /// <summary>
-        /// Cycles Mobs, Boss, Taken, then back to Mobs. This assumes ViewMode has exactly three
-        /// values numbered 0 to 2.
-        /// </summary>
-        public static ViewMode Next(ViewMode m) => (ViewMode)(((int)m + 1) % 3);
-        /// <summary>
-        /// Taken has no scope of its own and maps to Mobs.
-        /// </summary>
-        public static DamageScope ToScope(ViewMode m) => m == ViewMode.Boss ? DamageScope.Boss : DamageScope.Mobs;
-    }
-
     public struct SourceAgg
     {
         public double Damage;

@@ -245,7 +245,7 @@ public sealed class DamageTracker
                 if (IsGhost(report.attackerMaster))
                     sourceKey = SourceKey.Pack(SourceKind.Item, (int)RoR2Content.Items.GhostOnKill.itemIndex);
                 else if (!FromOwnersBuild(sourceKey))
-                    sourceKey = SourceKey.Pack(SourceKind.FallbackClone,
+                    sourceKey = SourceKey.Pack(SourceKind.Minion,
                         (int)report.attackerBodyIndex | (IsGummyClone(report.attackerMaster) ? 1 << 16 : 0));
             }
         }

@@ -61,6 +61,8 @@ namespace DpsMeter.Tracking
                       Color = DamageColorIndex.Item, Match = PlainBlast, SelfInflicted = false },
             new Sig { Item = () => DLC1Content.Items.ExplodeOnDeathVoid,
                       Color = DamageColorIndex.Void, Match = PlainBlast, SelfInflicted = false },
+            new Sig { Item = () => DLC4Content.Items.HelpWake,
+                      Color = DamageColorIndex.Item, Match = PlainBlast, SelfInflicted = false },
             new Sig { Item = () => RoR2Content.Items.FallBoots,
                       Color = DamageColorIndex.Item, Match = PlainBlast, SelfInflicted = true },
             new Sig { Item = () => RoR2Content.Items.IgniteOnKill,
