@@ -131,21 +131,30 @@ public sealed class Host
     public void Play(IEnumerable<string> script)
     {
         var lines = script.Select(l => { int c = l.IndexOf('#'); return (c >= 0 ? l[..c] : l).Trim(); }).ToList();
+        Start(!lines.Contains("mod off"));
+        foreach (string line in lines) Step(line);
+    }
+
+    public void Start(bool mod = true)
+    {
         LoadContent();
-        if (!lines.Contains("mod off")) LoadPlugins();
-        foreach (string line in lines)
+        if (mod) LoadPlugins();
+    }
+
+    /// <summary>One script line, then a frame.</summary>
+    public void Step(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0 || line == "mod off") return;
+        try
         {
-            if (line.Length == 0 || line == "mod off") continue;
-            try
-            {
-                Do(line);
-            }
-            catch (Exception e)
-            {
-                Output("! " + line + ": " + e.Message);
-            }
-            HostLoop.Frame();
+            Do(line);
         }
+        catch (Exception e)
+        {
+            Output("! " + line + ": " + e.Message);
+        }
+        HostLoop.Frame();
     }
 
     /// <summary>The loader's part: every [BepInPlugin] class beside this program gets added, as a
@@ -166,7 +175,7 @@ public sealed class Host
         SteamClient.Instance = null;
     }
 
-    public void Do(string line)
+    private void Do(string line)
     {
         string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         switch (w[0])

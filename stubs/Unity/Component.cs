@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 
 namespace UnityEngine;
 
@@ -86,7 +85,7 @@ internal sealed class Messages
         return null;
     }
 
-    // Exceptions from the message itself come out unwrapped, with their own stack trace.
+    // As in Unity, an exception from a message is logged and the caller goes on.
     public static void Invoke(MonoBehaviour target, MethodInfo method)
     {
         if (method == null)
@@ -97,7 +96,7 @@ internal sealed class Messages
         }
         catch (TargetInvocationException e) when (e.InnerException != null)
         {
-            ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            Debug.LogError(e.InnerException.GetType().Name + ": " + e.InnerException.Message);
         }
     }
 }

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using TMPro;
 
@@ -67,25 +66,14 @@ public static class HostLoop
 
     /// <summary>
     /// Destroys every live GameObject, sets Time back to zero and drops pending input. BeforeUpdate
-    /// subscribers stay. An exception from an OnDestroy is rethrown once everything is reset.
+    /// subscribers stay.
     /// </summary>
     public static void Reset()
     {
-        ExceptionDispatchInfo failure = null;
         foreach (GameObject go in GameObject.Live.ToArray())
-        {
-            try
-            {
-                Object.Destroy(go);
-            }
-            catch (Exception e)
-            {
-                failure ??= ExceptionDispatchInfo.Capture(e);
-            }
-        }
+            Object.Destroy(go);
         Time.Reset();
         Input.Reset();
-        failure?.Throw();
     }
 
     /// <summary>

@@ -3,7 +3,6 @@
 // of the frame.
 using System;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 
 namespace UnityEngine;
 
@@ -44,23 +43,20 @@ public class Object
 
     private static bool IsNull(Object obj) => obj is null || obj.Destroyed;
 
-    // A GameObject takes its components (OnDestroy first) and then its children with it. The
-    // destruction always completes; the first exception thrown by an OnDestroy is rethrown after.
+    // A GameObject takes its components (OnDestroy first) and then its children with it.
     public static void Destroy(Object obj)
     {
         if (obj == null || obj.Destroying)
             return;
-        ExceptionDispatchInfo failure = null;
         if (obj is GameObject go)
-            DestroyGameObject(go, ref failure);
+            DestroyGameObject(go);
         else if (obj is Component component)
-            DestroyComponent(component, ref failure);
+            DestroyComponent(component);
         else
             obj.Destroyed = true;
-        failure?.Throw();
     }
 
-    private static void DestroyGameObject(GameObject go, ref ExceptionDispatchInfo failure)
+    private static void DestroyGameObject(GameObject go)
     {
         if (go.Destroying)
             return;
@@ -68,9 +64,9 @@ public class Object
         Transform transform = go.transform;
         foreach (Component c in go.Components.ToArray())
             if (!ReferenceEquals(c, transform))
-                DestroyComponentCore(c, ref failure);
+                DestroyComponentCore(c);
         foreach (Transform child in transform)   // the enumerator walks a copy
-            DestroyGameObject(child.gameObject, ref failure);
+            DestroyGameObject(child.gameObject);
         transform.SetParent(null);
         GameObject.Live.Remove(go);
         go.Components.Clear();
@@ -78,33 +74,24 @@ public class Object
         go.Destroyed = true;
     }
 
-    private static void DestroyComponent(Component c, ref ExceptionDispatchInfo failure)
+    private static void DestroyComponent(Component c)
     {
         if (c is Transform)
         {
             Debug.LogError("Destroying a Transform is not allowed; destroy its GameObject instead.");
             return;
         }
-        DestroyComponentCore(c, ref failure);
+        DestroyComponentCore(c);
         c.gameObject?.Components.Remove(c);
     }
 
-    private static void DestroyComponentCore(Component c, ref ExceptionDispatchInfo failure)
+    private static void DestroyComponentCore(Component c)
     {
         if (c.Destroying)
             return;
         c.Destroying = true;
         if (c is MonoBehaviour mb)
-        {
-            try
-            {
-                Messages.Invoke(mb, Messages.For(mb.GetType()).OnDestroy);
-            }
-            catch (Exception e)
-            {
-                failure ??= ExceptionDispatchInfo.Capture(e);
-            }
-        }
+            Messages.Invoke(mb, Messages.For(mb.GetType()).OnDestroy);
         c.Destroyed = true;
     }
 }
