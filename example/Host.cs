@@ -24,7 +24,7 @@ public sealed class Host
 {
     /// <summary>The game's own messages: a joiner's player (client to host) and the player list
     /// (host to each client, naming the client's own player).</summary>
-    private const short JoinMsg = 70, UsersMsg = 71;
+    public const short JoinMsg = 70, UsersMsg = 71;
     private const ulong LocalSteamId = 1;
 
     public Action<string> Output = System.Console.WriteLine;
@@ -196,11 +196,28 @@ public sealed class Host
             case "key": Input.PressKey(Enum.Parse<KeyCode>(w[1], true)); break;
             case "wheel": Input.Scroll(float.Parse(w[1])); break;
             case "con": RoR2.Console.instance.SubmitCmd(Local()?.User, line[4..]); break;
-            case "wait": HostLoop.Run(float.Parse(w[1])); break;
-            case "screen": Output(HostLoop.DescribeScreen()); break;
+            case "wait": Wait(float.Parse(w[1])); break;
+            case "screen": Output(HostLoop.DescribeScreen() is { Length: > 0 } s ? s : "(nothing on screen)\n"); break;
             case "gameover": GameOver(); break;
             case "end": End(); break;
             default: throw new ArgumentException("unknown line");
+        }
+    }
+
+    /// <summary>Frames for that long; in real time when another copy plays the same game.</summary>
+    private void Wait(float seconds)
+    {
+        if (_role == "single")
+        {
+            HostLoop.Run(seconds);
+            return;
+        }
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int frame = 1; frame <= Math.Max(1, (int)(seconds * 60f)); frame++)
+        {
+            HostLoop.Frame();
+            int ahead = (int)(frame * 1000 / 60 - clock.ElapsedMilliseconds);
+            if (ahead > 0) System.Threading.Thread.Sleep(ahead);
         }
     }
 
@@ -264,18 +281,23 @@ public sealed class Host
         }
     }
 
-    /// <summary>A client's copy of the host's players: network users without masters.</summary>
+    /// <summary>A client's copy of the host's players: their network users, masters and bodies.</summary>
     private void OnUsers(NetworkMessage msg)
     {
         var users = msg.ReadMessage<UsersMessage>();
-        foreach (NetworkUser old in NetworkUser.readOnlyInstancesList.ToList()) UnityEngine.Object.Destroy(old.gameObject);
+        foreach (Character old in _players) Despawn(old);
+        _players.Clear();
         foreach (var (netId, name, body) in users.Users)
         {
+            Character p = Spawn(BodyCatalog.GetBodyName((BodyIndex)body), TeamIndex.Player, name);
             NetworkUser user = new GameObject("NetworkUser").AddComponent<NetworkUser>();
             user.netId = new NetworkInstanceId(netId);
             user.userName = name;
             user.bodyIndexPreference = (BodyIndex)body;
             user.isLocalPlayer = netId == users.You;
+            user.master = p.Master;
+            p.User = user;
+            _players.Add(p);
         }
     }
 
@@ -562,7 +584,7 @@ public sealed class Host
 
     // ---- the game's messages
 
-    private sealed class JoinMessage : MessageBase
+    public sealed class JoinMessage : MessageBase
     {
         public string Name, Body;
 

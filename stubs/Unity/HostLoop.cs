@@ -65,13 +65,14 @@ public static class HostLoop
     }
 
     /// <summary>
-    /// Destroys every live GameObject, sets Time back to zero and drops pending input. BeforeUpdate
-    /// subscribers stay.
+    /// Destroys every live GameObject but the prefab assets, sets Time back to zero and drops
+    /// pending input. BeforeUpdate subscribers stay.
     /// </summary>
     public static void Reset()
     {
         foreach (GameObject go in GameObject.Live.ToArray())
-            Object.Destroy(go);
+            if (!go.InPrefab)
+                Object.Destroy(go);
         Time.Reset();
         Input.Reset();
     }
