@@ -137,6 +137,8 @@ public sealed class DamageTracker
         // Fully blocked hits leave no trace: they neither count toward totals nor merge into a log
         // row.
         if (amount <= 0f) return;
+        // The player's row carries the log to the view and the reports, even before it deals damage.
+        GetOrCreateIn(_players, victim, victim.playerCharacterMasterController);
 
         var di = report.damageInfo;
         int attackerBody = (int)report.attackerBodyIndex;

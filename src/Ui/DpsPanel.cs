@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using DpsMeter.Net;
 using DpsMeter.Tracking;
@@ -172,11 +173,11 @@ public sealed class DpsPanel : MonoBehaviour
             _mode = DamageScopeNames.Next(_mode);
 
         // The detail key cycles Off → Everyone → OwnOnly → Off. OwnOnly is skipped with a single
-        // player, since it would show the same lines as Everyone.
+        // player (the ally row opens no lines), since it would show the same lines as Everyone.
         if (Input.GetKeyDown(PluginConfig.DetailKey.Value))
             _expand = _expand == Expand.Off
                 ? Expand.Everyone
-                : (_expand == Expand.Everyone && MeterNetwork.View.Players.Count > 1 ? Expand.OwnOnly : Expand.Off);
+                : (_expand == Expand.Everyone && MeterNetwork.View.Players.Count(p => p.NetId != DamageTracker.AlliesNetId) > 1 ? Expand.OwnOnly : Expand.Off);
 
         bool show = ShouldShow();
         // Assigned only on change, to avoid toggling the canvas every frame.

@@ -225,7 +225,9 @@ namespace RoR2
                 foreach (Type type in types)
                     foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                     {
-                        var attribute = method.GetCustomAttribute<ConCommandAttribute>();
+                        ConCommandAttribute attribute;
+                        try { attribute = method.GetCustomAttribute<ConCommandAttribute>(); }
+                        catch (TypeLoadException) { continue; }   // an attribute of an assembly that cannot load
                         if (attribute == null || !string.Equals(attribute.commandName, words[0], StringComparison.OrdinalIgnoreCase)) continue;
                         var args = new ConCommandArgs { commandName = attribute.commandName, userArgs = words.Skip(1).ToList() };
                         method.Invoke(null, new object[] { args });
