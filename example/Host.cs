@@ -70,6 +70,13 @@ public sealed class Host
                 case "item": Text(ItemCatalog.Register(w[1], "ITEM_" + w[1].ToUpperInvariant() + "_NAME").nameToken, text); break;
                 case "equip": Text(EquipmentCatalog.Register(w[1], "EQUIPMENT_" + w[1].ToUpperInvariant() + "_NAME").nameToken, text); break;
                 case "buff": BuffCatalog.Register(w[1]); break;
+                case "dot":
+                {
+                    BuffDef buff = BuffCatalog.Register(w[1] + "Buff");
+                    buff.iconSprite = Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f));
+                    DotController.RegisterDotDef(Enum.Parse<DotController.DotIndex>(w[1]), buff);
+                    break;
+                }
                 case "projectile": ProjectileCatalog.Register(w[1]); break;
                 case "body":
                 {

@@ -72,8 +72,9 @@ namespace DpsMeter.Reporting
             if (!ReferenceEquals(st, _sceneOf))
             {
                 // A new Stage instance: the previous scene ended. Write it first (on the OLD
-                // numbers), then adopt the new scene's number.
-                if (_sceneOf != null) WriteStage();
+                // numbers), then adopt the new scene's number. By reference: the old Stage is
+                // destroyed by now, and Unity's == would call it null.
+                if (!ReferenceEquals(_sceneOf, null)) WriteStage();
                 _sceneOf = st;
                 // With no Stage, _sceneOf stays null, so the next Stage to appear is adopted
                 // without writing anything again.
