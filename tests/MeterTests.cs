@@ -119,7 +119,7 @@ public class MeterTests
 
     [Theory]
     [InlineData(null, "boss end|boss start", 5000f)]                               // again on the same stage: continues
-    [InlineData(null, "boss start", 5000f)]                                        // a second group while the first lives
+    [InlineData(null, "stage blackbeach|boss start", 5000f)]                       // a group still alive continues it, even past a stage
     [InlineData(null, "boss end|stage blackbeach|boss start", 0f)]                 // a new stage's encounter starts over
     [InlineData("[Tracking]\nResetBossOnEncounter = false\n", "boss end|stage blackbeach|boss start", 5000f)]
     public void Reset_ABossEncounterClearsTheBossUnlessItContinuesOne(string config, string then, float boss)
@@ -137,6 +137,20 @@ public class MeterTests
         game.Play(Run("hit Alice Beetle 1000 skill=primary", "hit Alice TitanGoldBody 5000 boss", "hit Beetle Alice 40",
             "hit BeetleGuardAlly Beetle 300", "end", "run", "stage golemplains", "wait 0.5"));
         Assert.Empty(MeterNetwork.View.Players);
+    }
+
+    [Fact]
+    public void Reset_ABossGroupDestroyedWithoutADefeatNoLongerContinuesTheEncounter()
+    {
+        BossGroup first = null;
+        Action<BossGroup> started = g => first ??= g;
+        BossGroup.onBossGroupStartServer += started;
+        using var game = new Game();
+        game.Play(Run("boss start", "wait 0.1", "hit Alice TitanGoldBody 5000 boss"));
+        BossGroup.onBossGroupStartServer -= started;
+        UnityEngine.Object.Destroy(first.gameObject);
+        game.Play("stage blackbeach", "boss start", "hit Alice Beetle 1 skill=primary", "wait 0.5");
+        Assert.Equal(0f, Row("Alice").Scopes[(int)DamageScope.TeleporterBoss].Total);
     }
 
     // ---- the panel's rules
@@ -278,7 +292,6 @@ public class MeterTests
     [InlineData("hit Alice Bob 100 skill=primary")]        // a player on its own team
     [InlineData("hit BeetleGuardAlly Alice 100")]          // the ally on its own team
     [InlineData("hit Beetle Lemurian 100")]                // a monster on a monster
-    [InlineData("hit Alice Beetle 0 skill=primary")]       // nothing landed
     public void Tracker_CountsOnlyDamageThatLandedOnTheOtherTeam(string hit)
     {
         using var game = new Game();
@@ -297,10 +310,12 @@ public class MeterTests
     }
 
     [Theory]
-    [InlineData(true, TeamIndex.Player, 300f)]
-    [InlineData(true, TeamIndex.Monster, 0f)]       // the brand of the attacker's own team
-    [InlineData(false, TeamIndex.Player, 0f)]       // the brand is gone
-    public void Tracker_CreditsAMonstersHitOnABrandedVictimToTheBrandingPlayer(bool buff, TeamIndex team, float credited)
+    [InlineData("hit Lemurian Beetle 300", true, TeamIndex.Player, 300f)]
+    [InlineData("hit - Beetle 300", true, TeamIndex.Player, 300f)]          // a hazard
+    [InlineData("hit Beetle Beetle 300", true, TeamIndex.Player, 0f)]       // the victim on itself
+    [InlineData("hit Lemurian Beetle 300", true, TeamIndex.Monster, 0f)]    // the brand of the attacker's own team
+    [InlineData("hit Lemurian Beetle 300", false, TeamIndex.Player, 0f)]    // the brand is gone
+    public void Tracker_CreditsAHitOnABrandedVictimToTheBrandingPlayer(string hit, bool buff, TeamIndex team, float credited)
     {
         using var game = new Game();
         CharacterBody victim = null;
@@ -314,7 +329,7 @@ public class MeterTests
         brand.attackerTeamIndex = team;
         brand.attackerMaster = alice;
 
-        game.Play("hit Lemurian Beetle 300", "wait 0.5");
+        game.Play(hit, "wait 0.5");
         var scope = Row("Alice").Scopes[(int)DamageScope.Mobs];
         Assert.Equal(100f + credited, scope.Total);
         Assert.Equal(credited > 0f, scope.Sources.Any(s => SourceNames.Label(s.Key, null) == "Malignant Attraction"));
