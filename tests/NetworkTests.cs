@@ -52,6 +52,7 @@ public class NetworkTests
         var clock = Stopwatch.StartNew();
         for (int frame = 1; !peer.HasExited; frame++)
         {
+            if (clock.Elapsed.TotalSeconds > 60) peer.Kill();
             HostLoop.Frame();
             int ahead = (int)(frame * 1000 / 60 - clock.ElapsedMilliseconds);
             if (ahead > 0) Thread.Sleep(ahead);

@@ -59,12 +59,6 @@ namespace Facepunch.Steamworks
             if (key != null) _members[id][key] = value;
         }
 
-        public void Leave()
-        {
-            CurrentLobby = 0;
-            _members.Clear();
-        }
-
         public ulong[] GetMemberIDs() => _members.Keys.ToArray();
 
         public void SetMemberData(string key, string value) => AddMember(_self, null, key, value);

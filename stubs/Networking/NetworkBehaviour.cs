@@ -29,7 +29,6 @@ namespace UnityEngine.Networking
     {
         public NetworkInstanceId netId { get; set; }
         public bool isLocalPlayer { get; set; }
-        public bool isServer { get; set; }
         public NetworkConnection connectionToClient { get; set; }
     }
 }

@@ -35,6 +35,5 @@ namespace UnityEngine.Networking
     {
         public const short Connect = 32;
         public const short Disconnect = 33;
-        public const short Highest = 47;
     }
 }

@@ -24,16 +24,10 @@ namespace UnityEngine.Networking
             return _buffer[_position++];
         }
 
-        public sbyte ReadSByte() => (sbyte)ReadByte();
-        public bool ReadBoolean() => ReadByte() != 0;
-        public short ReadInt16() => (short)ReadLittleEndian(2);
         public ushort ReadUInt16() => (ushort)ReadLittleEndian(2);
         public int ReadInt32() => (int)ReadLittleEndian(4);
         public uint ReadUInt32() => (uint)ReadLittleEndian(4);
-        public long ReadInt64() => (long)ReadLittleEndian(8);
-        public ulong ReadUInt64() => ReadLittleEndian(8);
         public float ReadSingle() => BitConverter.Int32BitsToSingle(ReadInt32());
-        public double ReadDouble() => BitConverter.Int64BitsToDouble(ReadInt64());
 
         // A ushort byte count, then that many UTF-8 bytes.
         public string ReadString()
@@ -46,12 +40,12 @@ namespace UnityEngine.Networking
             return value;
         }
 
-        ulong ReadLittleEndian(int count)
+        uint ReadLittleEndian(int count)
         {
             Require(count);
-            ulong value = 0;
+            uint value = 0;
             for (int i = 0; i < count; i++)
-                value |= (ulong)_buffer[_position + i] << (8 * i);
+                value |= (uint)_buffer[_position + i] << (8 * i);
             _position += count;
             return value;
         }

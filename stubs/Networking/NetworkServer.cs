@@ -126,11 +126,6 @@ namespace UnityEngine.Networking
             Handlers[msgType] = handler;
         }
 
-        public static void UnregisterHandler(short msgType)
-        {
-            Handlers.Remove(msgType);
-        }
-
         public static void SendToClient(int connectionId, short msgType, MessageBase msg)
         {
             if (connectionId >= 0 && connectionId < Slots.Count && Slots[connectionId] != null)
@@ -139,15 +134,6 @@ namespace UnityEngine.Networking
                 return;
             }
             Debug.LogError("NetworkServer.SendToClient: no connection " + connectionId);
-        }
-
-        // True when every live connection took the message.
-        public static bool SendToAll(short msgType, MessageBase msg)
-        {
-            bool ok = true;
-            foreach (NetworkConnection conn in Slots)
-                if (conn != null) ok &= conn.Send(msgType, msg);
-            return ok;
         }
 
         // The host's local client: the server end of the in-process link, as connection 0; null while

@@ -12,9 +12,6 @@ namespace UnityEngine.Networking
 
         public NetworkWriter() { }
 
-        // Typed as a short like UNet's; past 32767 bytes it wraps, ToArray is not limited.
-        public short Position => (short)_length;
-
         public byte[] ToArray()
         {
             var result = new byte[_length];
@@ -28,16 +25,10 @@ namespace UnityEngine.Networking
             _buffer[_length++] = value;
         }
 
-        public void Write(sbyte value) => Write((byte)value);
-        public void Write(bool value) => Write(value ? (byte)1 : (byte)0);
-        public void Write(short value) => WriteLittleEndian((ushort)value, 2);
         public void Write(ushort value) => WriteLittleEndian(value, 2);
         public void Write(int value) => WriteLittleEndian((uint)value, 4);
         public void Write(uint value) => WriteLittleEndian(value, 4);
-        public void Write(long value) => WriteLittleEndian((ulong)value, 8);
-        public void Write(ulong value) => WriteLittleEndian(value, 8);
         public void Write(float value) => Write(BitConverter.SingleToInt32Bits(value));
-        public void Write(double value) => Write(BitConverter.DoubleToInt64Bits(value));
 
         // UTF-8 bytes after a ushort byte count; null is written as the empty string.
         public void Write(string value)
@@ -56,7 +47,7 @@ namespace UnityEngine.Networking
             _length += bytes.Length;
         }
 
-        void WriteLittleEndian(ulong value, int count)
+        void WriteLittleEndian(uint value, int count)
         {
             Reserve(count);
             for (int i = 0; i < count; i++)

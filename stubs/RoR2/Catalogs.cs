@@ -66,8 +66,6 @@ namespace RoR2
     {
         private static readonly List<EquipmentDef> Defs = new List<EquipmentDef>();
 
-        public static int equipmentCount => Defs.Count;
-
         public static EquipmentDef Register(string name, string nameToken)
         {
             var def = new EquipmentDef { name = name, nameToken = nameToken, equipmentIndex = (EquipmentIndex)Defs.Count };
@@ -104,8 +102,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         private static readonly List<GameObject> Prefabs = new List<GameObject>();
-
-        public static int bodyCount => Prefabs.Count;
 
         public static CharacterBody Register(string name, string baseNameToken)
         {

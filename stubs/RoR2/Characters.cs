@@ -28,7 +28,6 @@ namespace RoR2
 
         public bool HasBuff(BuffDef buffDef) => buffDef != null && _buffs.Contains(buffDef);
         public void AddBuff(BuffDef buffDef) => _buffs.Add(buffDef);
-        public void RemoveBuff(BuffDef buffDef) => _buffs.Remove(buffDef);
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
 

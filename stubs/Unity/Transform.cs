@@ -25,10 +25,6 @@ public class Transform : Component, IEnumerable
         set => SetParent(value);
     }
 
-    public int childCount => _children.Count;
-
-    public Transform GetChild(int index) => _children[index];
-
     // worldPositionStays changes nothing here: world positions are not modelled.
     public void SetParent(Transform parent, bool worldPositionStays = true)
     {

@@ -91,7 +91,6 @@ public struct Color
     }
 
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
 
     // t is clamped to 0..1.
@@ -206,5 +205,4 @@ public static class Mathf
 
     public static int FloorToInt(float f) => (int)Math.Floor(f);
 
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 }
