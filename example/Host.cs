@@ -49,7 +49,7 @@ public sealed class Host
         public CharacterBody Body;
         public NetworkUser User;
         public readonly List<Character> Minions = new();
-        public GameObject Body_ => Body.gameObject;
+        public GameObject BodyObject => Body.gameObject;
     }
 
     private static bool _contentLoaded;
@@ -561,7 +561,7 @@ public sealed class Host
                 default: throw new ArgumentException("unknown option " + option);
             }
         }
-        d.attacker = attacker?.Body_;
+        d.attacker = attacker?.BodyObject;
         d.inflictor = inflictor == null ? d.attacker : inflictor == "-" ? null : Inflictor(inflictor);
         site(d, victim);
 
@@ -584,7 +584,7 @@ public sealed class Host
     private static void Blast(Character owner, Character victim, float amount)
     {
         DelayBlast blast = new GameObject("DelayBlast").AddComponent<DelayBlast>();
-        blast.attacker = owner.Body_;
+        blast.attacker = owner.BodyObject;
         blast.victim = victim.Body.healthComponent;
         blast.baseDamage = amount;
     }

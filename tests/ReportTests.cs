@@ -61,7 +61,7 @@ public class ReportTests
     public void SessionReport_AppendsABlockAtABossAStageAndTheRunsEndBeforeTheReset()
     {
         using var game = new Game();
-        game.Play(TwoStages).Play("item Alice Syringe 2", "end");
+        game.Play(TwoStages).Play("item Alice ShockNearby 2", "end");
         string[] files = Directory.GetFiles(Path.Combine(game.Dir, "BepInEx/DpsMeter"));
         Assert.Matches(@"report-\d{8}-\d{6}\.log$", Assert.Single(files));
         string text = File.ReadAllText(files[0]);
@@ -74,7 +74,7 @@ public class ReportTests
         Assert.Contains("Beetle                                 40  100.0%", text[stage..end]);
         Assert.DoesNotContain("1,200", text[end..]);
         Assert.Contains("Bob              total          400", text[end..]);
-        Assert.Contains("[items] Alice: Soldier's Syringe (Syringe) x2", text[end..]);
+        Assert.Contains("[items] Alice: Unstable Tesla Coil (ShockNearby) x2", text[end..]);
     }
 
     [Fact]

@@ -96,7 +96,7 @@ public class SourceTests
     [InlineData("ExplodeOnDeath,ExplodeOnDeathVoid", "item", "Will-o'-the-wisp")]
     [InlineData("ExplodeOnDeath,ExplodeOnDeathVoid", "void", "Voidsent Flame")]
     [InlineData("BleedOnHitAndExplode", "void", "Shatterspleen")]
-    [InlineData("Syringe", "item", "Item explosion (unidentified)")]
+    [InlineData("ShockNearby", "item", "Item explosion (unidentified)")]
     public void PlainBlast_IsCreditedToTheOneHeldItemOrTheOneInTheHitsColour(string items, string color, string label)
     {
         string give = string.Concat(items.Split(',').Select(i => $"item Alice {i};"));
@@ -210,13 +210,13 @@ public class SourceTests
     [Fact]
     public void InventoryWatcher_LogsChangesAndReportsInventories()
     {
-        using var game = Play("item Alice Syringe;item Alice Behemoth 2;item Alice Behemoth -1;equip Alice Lightning;"
+        using var game = Play("item Alice ShockNearby;item Alice Behemoth 2;item Alice Behemoth -1;equip Alice Lightning;"
             + "hit Alice Beetle 100 skill=primary;stage blackbeach");
         Assert.Contains("[items] Alice +2 Brilliant Behemoth (Behemoth) (now 2)  stage 1", game.Log);
         Assert.Contains("[items] Alice -1 Brilliant Behemoth (Behemoth) (now 1)  stage 1", game.Log);
         Assert.Contains("[items] Alice equipped Royal Capacitor", game.Log);
         string report = File.ReadAllText(Directory.GetFiles(Path.Combine(game.Dir, "BepInEx/DpsMeter"), "report-*.log").Single());
-        Assert.Contains("[items] Alice: Brilliant Behemoth (Behemoth), Soldier's Syringe (Syringe)\n[items] Alice equipment: Royal Capacitor", report.Replace("\r", ""));
+        Assert.Contains("[items] Alice: Brilliant Behemoth (Behemoth), Unstable Tesla Coil (ShockNearby)\n[items] Alice equipment: Royal Capacitor", report.Replace("\r", ""));
     }
 
     [Theory]
