@@ -354,11 +354,12 @@ public sealed class Host
         return p;
     }
 
-    private void Minion(Character owner, string body)
+    private static Character Minion(Character owner, string body)
     {
         Character m = Spawn(body, TeamIndex.Player, body);
         m.Master.ownerMaster = owner.Master;
         owner.Minions.Add(m);
+        return m;
     }
 
     /// <summary>A master with its inventory and a live body copied from the body prefab.</summary>
@@ -554,7 +555,7 @@ public sealed class Host
                 case "inflictor": inflictor = value; break;
                 case "via":
                     attacker = attacker.Minions.FirstOrDefault(m => m.Name == value || m.Name == value + "Body")
-                        ?? Minion2(attacker, value);
+                        ?? Minion(attacker, value);
                     break;
                 case "in": site = Site(value); break;
                 case "proc_coefficient": d.procCoefficient = float.Parse(value); break;
@@ -564,12 +565,6 @@ public sealed class Host
         d.attacker = attacker?.BodyObject;
         d.inflictor = inflictor == null ? d.attacker : inflictor == "-" ? null : Inflictor(inflictor);
         site(d, victim);
-
-        Character Minion2(Character owner, string body)
-        {
-            Minion(owner, body);
-            return owner.Minions[^1];
-        }
     }
 
     /// <summary>A projectile of that prefab when the catalog has one, else a plain object of that name.</summary>
