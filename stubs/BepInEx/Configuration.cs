@@ -50,10 +50,8 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public string Section { get; protected set; }
-        public string Key { get; protected set; }
         public ConfigDescription Description { get; protected set; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
         public abstract object DefaultValue { get; }
     }
 
@@ -62,11 +60,9 @@ namespace BepInEx.Configuration
         private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
         {
             _file = file;
-            Section = section;
-            Key = key;
             Description = description ?? new ConfigDescription("");
             Default = defaultValue;
             _value = Clamped(defaultValue);
@@ -87,7 +83,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
 
         internal void Load(T stored) => _value = Clamped(stored);
 
@@ -130,7 +126,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (_entries.TryGetValue((section, key), out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             if (_orphans.TryGetValue((section, key), out string stored))
             {
                 _orphans.Remove((section, key));
