@@ -159,7 +159,7 @@ public class NetworkTests
     [InlineData("client", "The host (Carol): no DPS Meter 0.8 or newer found. With an older version or none you will not see the meter.", "Dave")]
     public void Lobby_TheHostChecksEveryMember_AJoinerOnlyTheHost(string role, string seen, string unseenOrSeen)
     {
-        using var game = new Game().Play($"role {role} 1", "lobby Carol", "lobby Dave dpsmeter=5|0.12.0", "lobby Erin dpsmeter=4|0.11.0", "wait 2");
+        using var game = new Game().Play($"role {role} 1", "lobby Carol", "lobby Dave dpsmeter=5|0.12.0", "lobby Erin dpsmeter=4|0.11.0", "wait 10");
         string screen = game.Screen();
         Assert.Contains(seen, screen);
         Assert.Equal(role == "single", screen.Contains(unseenOrSeen));

@@ -24,6 +24,7 @@ namespace DpsMeter.Net
 
         private readonly List<string> _issues = new List<string>(4);
         private readonly Dictionary<uint, float> _firstSeen = new Dictionary<uint, float>();
+        private readonly Dictionary<ulong, float> _memberSeen = new Dictionary<ulong, float>();
         private ulong _publishedLobby;
         private float _next;
         /// <summary>
@@ -120,6 +121,7 @@ namespace DpsMeter.Net
             {
                 lobby.SetMemberData(LobbyKey, ((int)MeterSnapshotMessage.Protocol) + "|" + DpsMeterPlugin.Version);
                 _publishedLobby = lobby.CurrentLobby;
+                _memberSeen.Clear();
             }
             ulong mine = steam.SteamId;
             bool iAmHost = lobby.Owner == mine;
@@ -133,8 +135,11 @@ namespace DpsMeter.Net
                 string who = iAmHost ? name : "The host (" + name + ")";
                 string data = lobby.GetMemberData(id, LobbyKey);
                 string[] parts = string.IsNullOrEmpty(data) ? null : data.Split('|');
+                // Grace counts from the first time this member was seen in this lobby.
+                if (!_memberSeen.TryGetValue(id, out float since)) _memberSeen[id] = since = Time.unscaledTime;
                 // Missing or malformed data, with fewer than two parts, is reported as no
-                // compatible mod.
+                // compatible mod once the grace has run out.
+                if ((parts == null || parts.Length < 2) && Time.unscaledTime - since <= Grace) continue;
                 if (parts == null || parts.Length < 2)
                     _issues.Add(who + ": no DPS Meter 0.8 or newer found." + (iAmHost ? " With an older version or none they will not see the meter." : " With an older version or none you will not see the meter."));
                 else if (parts[0] != ((int)MeterSnapshotMessage.Protocol).ToString())

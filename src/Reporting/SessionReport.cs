@@ -7,6 +7,9 @@ using DpsMeter.Tracking;
 
 namespace DpsMeter.Reporting
 {
+    /// <summary>
+    /// Appends a report block for each finished stage to a per-run log file.
+    /// </summary>
     public static class SessionReport
     {
         private static string _path;            // null when the file could not be prepared - retried next run
