@@ -139,9 +139,11 @@ namespace DpsMeter.Net
                 if (!_memberSeen.TryGetValue(id, out float since)) _memberSeen[id] = since = Time.unscaledTime;
                 // Missing or malformed data, with fewer than two parts, is reported as no
                 // compatible mod once the grace has run out.
-                if ((parts == null || parts.Length < 2) && Time.unscaledTime - since <= Grace) continue;
                 if (parts == null || parts.Length < 2)
-                    _issues.Add(who + ": no DPS Meter 0.8 or newer found." + (iAmHost ? " With an older version or none they will not see the meter." : " With an older version or none you will not see the meter."));
+                {
+                    if (Time.unscaledTime - since > Grace)
+                        _issues.Add(who + ": no DPS Meter 0.8 or newer found." + (iAmHost ? " With an older version or none they will not see the meter." : " With an older version or none you will not see the meter."));
+                }
                 else if (parts[0] != ((int)MeterSnapshotMessage.Protocol).ToString())
                     _issues.Add(who + " has DPS Meter " + parts[1] + ", which cannot talk to your " + DpsMeterPlugin.Version + (iAmHost ? ": they" : ": you") + " will not see the meter.");
             }
