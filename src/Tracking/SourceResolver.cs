@@ -16,21 +16,21 @@ namespace DpsMeter.Tracking
     /// </summary>
     private static bool[] BuildModifierTable()
     {
-      bool[] flagArray = new bool[32];
-      flagArray[17] = true;
-      flagArray[5] = true;
-      flagArray[19] = true;
-      flagArray[26] = true;
-      flagArray[25] = true;
-      flagArray[6] = true;
-      flagArray[8] = true;
-      flagArray[9] = true;
-      flagArray[13] = true;
-      flagArray[11] = true;
-      flagArray[31] = true;
-      flagArray[4] = true;
-      flagArray[30] = true;
-      return flagArray;
+      bool[] modifier = new bool[32];
+      modifier[17] = true;
+      modifier[5] = true;
+      modifier[19] = true;
+      modifier[26] = true;
+      modifier[25] = true;
+      modifier[6] = true;
+      modifier[8] = true;
+      modifier[9] = true;
+      modifier[13] = true;
+      modifier[11] = true;
+      modifier[31] = true;
+      modifier[4] = true;
+      modifier[30] = true;
+      return modifier;
     }
 
     /// <summary>
@@ -39,20 +39,20 @@ namespace DpsMeter.Tracking
     /// </summary>
     private static uint BuildModifierMask()
     {
-      uint num = 0;
-      for (int index = 0; index < SourceResolver.Modifier.Length; ++index)
+      uint mask = 0;
+      for (int index = 0; index < Modifier.Length; ++index)
       {
-        if (SourceResolver.Modifier[index])
-          num |= 1U << index;
+        if (Modifier[index])
+          mask |= 1U << index;
       }
-      return num;
+      return mask;
     }
 
     /// <summary>
     /// True when the chain holds modifier bits only, or is zero. For example, a mask with only bit
     /// 4 passes, but adding bit 1 fails because index 1 is not flagged.
     /// </summary>
-    internal static bool NoProducerProc(ProcChainMask mask) => (mask.mask & ~SourceResolver.ModifierMask) == 0U;
+    internal static bool NoProducerProc(ProcChainMask mask) => (mask.mask & ~ModifierMask) == 0U;
 
     private static int ProcKey(ProcType proc, DamageInfo di)
     {
@@ -71,9 +71,9 @@ namespace DpsMeter.Tracking
       {
         // -2 means the catalog has not been searched yet. After the first call the result is
         // cached, whether or not the projectile was found.
-        if (SourceResolver._missileIndex == -2)
-          SourceResolver._missileIndex = ProjectileCatalog.FindProjectileIndex("MissileProjectile");
-        return SourceResolver._missileIndex;
+        if (_missileIndex == -2)
+          _missileIndex = ProjectileCatalog.FindProjectileIndex("MissileProjectile");
+        return _missileIndex;
       }
     }
 
@@ -89,72 +89,72 @@ namespace DpsMeter.Tracking
         return SourceKey.Unattributed;
       if (damageInfo.delayedDamageSecondHalf && DLC2Content.Items.DelayedDamage != null)
         return SourceKey.Pack(SourceKind.Item, (int) DLC2Content.Items.DelayedDamage.itemIndex);
-      ItemDef current1 = ItemScope.Current;
+      ItemDef scoped = ItemScope.Current;
       // The active item scope wins only when the attacker itself dealt the hit and still holds
       // that item. For Behemoth it also needs damageType bit 131072 and a proc coefficient of
       // exactly zero.
-      if (current1 != null && (damageInfo.inflictor == null || ReferenceEquals(damageInfo.inflictor, damageInfo.attacker)) && report.attackerMaster != null && report.attackerMaster.inventory != null && SourceResolver.Holds(report.attackerMaster.inventory, current1) && (current1 != RoR2Content.Items.Behemoth || ((int) damageInfo.damageType.damageType & 131072) != 0 && (double) damageInfo.procCoefficient == 0.0))
-        return SourceKey.Pack(SourceKind.Item, (int) current1.itemIndex);
+      if (scoped != null && (damageInfo.inflictor == null || ReferenceEquals(damageInfo.inflictor, damageInfo.attacker)) && report.attackerMaster != null && report.attackerMaster.inventory != null && Holds(report.attackerMaster.inventory, scoped) && (scoped != RoR2Content.Items.Behemoth || ((int) damageInfo.damageType.damageType & 131072) != 0 && damageInfo.procCoefficient == 0.0))
+        return SourceKey.Pack(SourceKind.Item, (int) scoped.itemIndex);
       if (NanoBugScope.Active && damageInfo.inflictor == null)
-        return SourceKey.Pack(SourceKind.Hazard, 7);
+        return SourceKey.Pack(SourceKind.Hazard, (int) HazardId.NanoBug);
       if (((int) damageInfo.damageType.damageSource & 64) != 0)
       {
-        int ontarget = -1;
+        int equipment = -1;
         CharacterMaster attackerMaster = report.attackerMaster;
         if (attackerMaster != null && attackerMaster.inventory != null)
-          ontarget = (int) attackerMaster.inventory.currentEquipmentIndex;
-        return SourceKey.Pack(SourceKind.Equipment, ontarget);
+          equipment = (int) attackerMaster.inventory.currentEquipmentIndex;
+        return SourceKey.Pack(SourceKind.Equipment, equipment);
       }
       // With no inflictor, the delayed blast scope is used only if the chain holds no producer
       // proc. Otherwise the proc checks further down must decide.
-      GameObject inflictor = damageInfo.inflictor != null ? damageInfo.inflictor : (SourceResolver.NoProducerProc(damageInfo.procChainMask) ? DelayBlastScope.Current : (GameObject) null);
-      int onReport;
-      if (InflictorMap.TryResolve(inflictor, damageInfo.attacker, out onReport))
-        return onReport;
+      GameObject inflictor = damageInfo.inflictor != null ? damageInfo.inflictor : (NoProducerProc(damageInfo.procChainMask) ? DelayBlastScope.Current : null);
+      int inflictorKey;
+      if (InflictorMap.TryResolve(inflictor, damageInfo.attacker, out inflictorKey))
+        return inflictorKey;
       if (inflictor != null && inflictor.GetComponent<MeteorStormController>() != null)
-        return SourceKey.Pack(SourceKind.Hazard, 6);
+        return SourceKey.Pack(SourceKind.Hazard, (int) HazardId.CompulsionMeteors);
       if (damageInfo.inflictor == null && (int) damageInfo.damageType.damageSource == 0 && (int) damageInfo.damageType.damageType == 131328 && damageInfo.damageType.damageTypeExtended == 0)
-        return SourceKey.Pack(SourceKind.Hazard, 5);
+        return SourceKey.Pack(SourceKind.Hazard, (int) HazardId.WarpGate);
       if (((int) damageInfo.damageType.damageTypeExtended & 65536) != 0)
       {
         SourceNames.NoteSkill(report.attackerBody, (DamageSource) 1);
         return SourceKey.Pack(SourceKind.Skill, SourceKey.SkillId((DamageSource) 1, report.attackerBodyIndex));
       }
       if (ReferenceEquals(damageInfo.inflictor, damageInfo.attacker) && ((int) damageInfo.damageType.damageSource & 15) == 0 && damageInfo.procChainMask.mask == 0U && report.victimBody != null && report.victimBody.GetComponent<MimicController>() != null)
-        return SourceKey.Pack(SourceKind.Hazard, 8);
+        return SourceKey.Pack(SourceKind.Hazard, (int) HazardId.MimicEscape);
       int signatureKey;
       if ((damageInfo.inflictor == null || ReferenceEquals(damageInfo.inflictor, damageInfo.attacker)) && ItemSignatures.TryResolve(damageInfo, report.attackerMaster, report.attackerBody, out signatureKey))
         return signatureKey;
       ProcChainMask mask = damageInfo.procChainMask;
       if (mask.mask != 0U)
       {
-        Inventory inventory = report.attackerMaster != null ? report.attackerMaster.inventory : (Inventory) null;
+        Inventory inventory = report.attackerMaster != null ? report.attackerMaster.inventory : null;
         // A void-coloured hit from an attacker holding the void variant is credited to that
         // variant before the generic priority list runs.
         if (inventory != null && (int) HitColorScope.Of(damageInfo) == 9)
         {
-          if (mask.HasProc((ProcType) 3) && SourceResolver.Holds(inventory, DLC1Content.Items.ChainLightningVoid))
-            return SourceResolver.ProcKey((ProcType) 3, damageInfo);
-          if (mask.HasProc((ProcType) 1) && SourceResolver.Holds(inventory, DLC1Content.Items.MissileVoid))
-            return SourceResolver.ProcKey((ProcType) 1, damageInfo);
-          if (mask.HasProc((ProcType) 12) && SourceResolver.Holds(inventory, DLC1Content.Items.ElementalRingVoid))
-            return SourceResolver.ProcKey((ProcType) 12, damageInfo);
+          if (mask.HasProc((ProcType) 3) && Holds(inventory, DLC1Content.Items.ChainLightningVoid))
+            return ProcKey((ProcType) 3, damageInfo);
+          if (mask.HasProc((ProcType) 1) && Holds(inventory, DLC1Content.Items.MissileVoid))
+            return ProcKey((ProcType) 1, damageInfo);
+          if (mask.HasProc((ProcType) 12) && Holds(inventory, DLC1Content.Items.ElementalRingVoid))
+            return ProcKey((ProcType) 12, damageInfo);
         }
         // Listed procs are checked first, in priority order. Any other non-modifier proc is then
         // taken in index order. A chain of modifiers only falls through to the skill checks.
-        for (int index = 0; index < SourceResolver.ProcPriority.Length; ++index)
+        for (int index = 0; index < ProcPriority.Length; ++index)
         {
-          ProcType procType = SourceResolver.ProcPriority[index];
+          ProcType procType = ProcPriority[index];
           if (mask.HasProc(procType))
-            return SourceResolver.ProcKey(procType, damageInfo);
+            return ProcKey(procType, damageInfo);
         }
         for (int index = 0; index < 32; ++index)
         {
-          if (!SourceResolver.Modifier[index])
+          if (!Modifier[index])
           {
             ProcType proc = (ProcType) index;
             if (mask.HasProc(proc))
-              return SourceResolver.ProcKey(proc, damageInfo);
+              return ProcKey(proc, damageInfo);
           }
         }
       }
@@ -167,9 +167,9 @@ namespace DpsMeter.Tracking
       if (((int) damageInfo.damageType.damageSource & 32) != 0)
         return SourceKey.Pack(SourceKind.Dot, -1);
       if (((int) damageInfo.damageType.damageSource & 16) != 0)
-        return SourceKey.Pack(SourceKind.Hazard, 0);
+        return SourceKey.Pack(SourceKind.Hazard, (int) HazardId.Generic);
       if (ImpactScope.Active)
-        return SourceKey.Pack(SourceKind.Hazard, 4);
+        return SourceKey.Pack(SourceKind.Hazard, (int) HazardId.Impact);
       if (damageInfo.inflictor != null)
       {
         ProjectileController component = damageInfo.inflictor.GetComponent<ProjectileController>();
@@ -178,7 +178,7 @@ namespace DpsMeter.Tracking
           int catalogIndex = component.catalogIndex;
           // A missile projectile with a hit colour of 3 and no proc 1 in its chain is counted as
           // the CommandMissile equipment, not as a projectile.
-          if (catalogIndex == SourceResolver.MissileIndex && !damageInfo.procChainMask.HasProc((ProcType) 1) && (int) HitColorScope.Of(damageInfo) == 3)
+          if (catalogIndex == MissileIndex && !damageInfo.procChainMask.HasProc((ProcType) 1) && (int) HitColorScope.Of(damageInfo) == 3)
             return SourceKey.Pack(SourceKind.Equipment, (int) RoR2Content.Equipment.CommandMissile.equipmentIndex);
           return SourceKey.Pack(SourceKind.Projectile, catalogIndex);
         }
@@ -226,8 +226,8 @@ namespace DpsMeter.Tracking
     /// Static initializers run in textual order, and ModifierMask reads Modifier. Declaring the
     /// mask above the table would build it from a null array.
     /// </summary>
-    private static readonly bool[] Modifier = SourceResolver.BuildModifierTable();
-    private static readonly uint ModifierMask = SourceResolver.BuildModifierMask();
+    private static readonly bool[] Modifier = BuildModifierTable();
+    private static readonly uint ModifierMask = BuildModifierMask();
     private static int _missileIndex = -2;
   }
 }
