@@ -218,7 +218,7 @@ public sealed class DamageTracker
 
         int sourceKey;
         int attackerBody = -1;
-        bool isClone = false;
+        bool isMinion = false;
         // Brand fold: a hit with no player owner may still belong to the player whose brand marks
         // the victim; that damage is credited to the brand's item.
         if (pcmc == null)
@@ -236,11 +236,11 @@ public sealed class DamageTracker
 
             sourceKey = SourceResolver.Resolve(report);
             // True only for minion hits, whose owner master differs from the attacking master.
-            isClone = report.attackerOwnerMaster != null && report.attackerOwnerMaster != report.attackerMaster;
+            isMinion = report.attackerOwnerMaster != null && report.attackerOwnerMaster != report.attackerMaster;
             attackerBody = (int)report.attackerBodyIndex;
             // The gummy flag sits in bit 16 of the fallback key: gummy body 37 packs as 37 | 65536
             // = 65573.
-            if (isClone)
+            if (isMinion)
             {
                 // Ghosts are keyed to the item that spawns them; other minion damage that is not
                 // from the owner's build gets a per-body fallback key, flagged for gummy clones.
@@ -248,7 +248,7 @@ public sealed class DamageTracker
                     sourceKey = SourceKey.Pack(SourceKind.Item, (int)RoR2Content.Items.GhostOnKill.itemIndex);
                 else if (!FromOwnersBuild(sourceKey))
                     sourceKey = SourceKey.Pack(SourceKind.Minion,
-                        (int)report.attackerBodyIndex | (IsGummyClone(report.attackerMaster) ? 1 << 16 : 0));
+                        (int)report.attackerBodyIndex | (IsGummyClone(report.attackerMaster) ? SourceKey.GummyClone : 0));
             }
         }
 
@@ -259,7 +259,7 @@ public sealed class DamageTracker
         stats[scope].Add(sourceKey, amount, now, CurrentStage(),
             report.damageInfo?.crit == true,
             report.damageInfo?.inflictor,
-            attackerBody, isClone);
+            attackerBody, isMinion);
         // TrackedTotal covers every credited hit; UnattributedTotal below is a part of it, not an
         // addition.
         TrackedTotal += amount;
@@ -448,7 +448,7 @@ public sealed class DamageTracker
     }
 
     private static DamageScope ClassifyScope(DamageReport report)
-        => report.victimIsBoss ? DamageScope.TeleporterBoss : default(DamageScope);
+        => report.victimIsBoss ? DamageScope.TeleporterBoss : DamageScope.Mobs;
 
     public static int CurrentStage()
     {

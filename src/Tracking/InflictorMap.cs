@@ -33,12 +33,12 @@ namespace DpsMeter.Tracking
             // every later lookup is cached as unresolved.
             if (_prefabToOwner != null) return;
             _prefabToOwner = new Dictionary<string, string>(2048, StringComparer.Ordinal);
-            Assembly owner = Assembly.GetExecutingAssembly();
+            Assembly assembly = Assembly.GetExecutingAssembly();
             string resource = null;
-            foreach (var name in owner.GetManifestResourceNames())
+            foreach (var name in assembly.GetManifestResourceNames())
                 if (name.EndsWith("inflictors.txt", StringComparison.Ordinal)) { resource = name; break; }
             if (resource == null) return;
-            using (Stream stream = owner.GetManifestResourceStream(resource))
+            using (Stream stream = assembly.GetManifestResourceStream(resource))
             using (StreamReader reader = new StreamReader(stream))
             {
                 string line;

@@ -40,8 +40,7 @@ namespace DpsMeter.Tracking
             switch (kind)
             {
                 case SourceKind.Skill: return SkillLabel(id, body);
-                // The id is cast through uint to ProcType.
-                case SourceKind.Proc: return ProcLabel((ProcType)(uint)id);
+                case SourceKind.Proc: return ProcLabel((ProcType)id);
                 // Dot ids missing from DotLabels get a generic label.
                 case SourceKind.Dot: return DotLabels.TryGetValue((DotController.DotIndex)id, out string dot) ? dot : "Damage over time";
                 case SourceKind.Item: return ItemLabel(id);
@@ -51,14 +50,14 @@ namespace DpsMeter.Tracking
                 case SourceKind.Projectile: return ProjectileLabel(id);
                 case SourceKind.Hazard: switch (id)
                 {
-                    case 1: return "Fall damage";
-                    case 2: return "Lava";
-                    case 3: return "Environment";
-                    case 4: return "Impact";
-                    case 5: return "Warp Gate";
-                    case 6: return "Meteor Shower (Compulsion)";
-                    case 7: return "Nano Bug";
-                    case 8: return "Mimic Escape";
+                    case (int)HazardId.Fall: return "Fall damage";
+                    case (int)HazardId.Lava: return "Lava";
+                    case (int)HazardId.Environment: return "Environment";
+                    case (int)HazardId.Impact: return "Impact";
+                    case (int)HazardId.WarpGate: return "Warp Gate";
+                    case (int)HazardId.CompulsionMeteors: return "Meteor Shower (Compulsion)";
+                    case (int)HazardId.NanoBug: return "Nano Bug";
+                    case (int)HazardId.MimicEscape: return "Mimic Escape";
                     default: return "Hazard";
                 }
                 case SourceKind.GenericItem: return "Item (unspecified)";
@@ -139,7 +138,7 @@ namespace DpsMeter.Tracking
             if (string.IsNullOrEmpty(label) || label == "Unknown") label = "Minion";
             // Bit 0x10000 of the id adds the GummyClone equipment name as a suffix. The body
             // itself comes from SourceKey.MinionBody.
-            if ((id & 0x10000) == 0) return label;
+            if ((id & SourceKey.GummyClone) == 0) return label;
             EquipmentDef def = RoR2.DLC1Content.Equipment.GummyClone;
             string equipment = def ? Language.GetString(def.nameToken) : null;
             return label + " (" + ((string.IsNullOrEmpty(equipment) || equipment == def.nameToken) ? "Goobo Jr." : equipment) + ")";
@@ -344,7 +343,7 @@ namespace DpsMeter.Tracking
             // Each proc has two memo slots, plain and corrupted. For example, proc 12 corrupted
             // uses slot 25. A miss is stored as 0, so the catalog search runs once per slot and
             // later calls return false.
-            int slot = (int)(uint)proc * 2 + (corrupted ? 1 : 0);
+            int slot = (int)proc * 2 + (corrupted ? 1 : 0);
             if (ProcItemKeyCache.TryGetValue(slot, out int memo)) { key = memo; return key != 0; }
             string name = null;
             // A corrupted proc tries its void item name first, then the override, then the enum
@@ -371,7 +370,7 @@ namespace DpsMeter.Tracking
             {
                 case SourceKind.Item: return ItemIcon(id);
                 case SourceKind.Equipment: return EquipmentIcon(id);
-                case SourceKind.Proc: return ProcIcon((ProcType)(uint)id);
+                case SourceKind.Proc: return ProcIcon((ProcType)id);
                 case SourceKind.Dot: return DotIcon((DotController.DotIndex)id);
                 // Shares SkillDefFor with the label, so the icon and name come from the same def.
                 case SourceKind.Skill: return SkillDefFor(id, body, out _)?.icon;
@@ -379,7 +378,7 @@ namespace DpsMeter.Tracking
                 case SourceKind.Attacker: return Portrait(id);
                 // Only hazard 5 has an icon, borrowed from the PageWarpGate item when that item is
                 // loaded.
-                case SourceKind.Hazard: return id == 5 && RoR2.DLC4Content.Items.PageWarpGate ? ItemIcon((int)RoR2.DLC4Content.Items.PageWarpGate.itemIndex) : null;
+                case SourceKind.Hazard: return id == (int)HazardId.WarpGate && RoR2.DLC4Content.Items.PageWarpGate ? ItemIcon((int)RoR2.DLC4Content.Items.PageWarpGate.itemIndex) : null;
                 default: return null;
             }
         }
