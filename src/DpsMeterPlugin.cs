@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using BepInEx;
+using BepInEx.Logging;
 using DpsMeter.Net;
 using DpsMeter.Reporting;
 using DpsMeter.Tracking;
@@ -9,7 +10,6 @@ using HarmonyLib;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using BepLog = BepInEx.Logging.ManualLogSource;
 
 namespace DpsMeter
 {
@@ -20,7 +20,7 @@ namespace DpsMeter
         public const string Name = "DPS Meter";
         public const string Version = "0.11.0";
 
-        internal static BepLog Log;
+        internal static ManualLogSource Log;
         internal static readonly DamageTracker Tracker = new DamageTracker();
         /// <summary>
         /// The Harmony id is the plugin Guid, so UnpatchSelf in OnDestroy removes only the patches

@@ -290,7 +290,7 @@ namespace DpsMeter.Net
         // Only when something would render them: minion groups are always forwarded, solo rows skip
         // their single carrier. Cap counts post-filter rows, not enumeration stops.
         static readonly Dictionary<int, int> CarrierCount = new Dictionary<int, int>();
-        static readonly HashSet<int> MinionOnly = new HashSet<int>();
+        static readonly HashSet<int> HasMinionCarrier = new HashSet<int>();
         static readonly HashSet<int> Shown = new HashSet<int>();
 
         // Comparers are static fields so the per-player, per-frame sorts do not allocate a fresh
@@ -312,7 +312,7 @@ namespace DpsMeter.Net
             Shown.Clear();
             foreach (var row in sv.Sources) Shown.Add(row.Key);
             CarrierCount.Clear();
-            MinionOnly.Clear();
+            HasMinionCarrier.Clear();
             // The first pass counts carriers per source and marks sources that have any minion
             // carrier.
             foreach (var ck in st.ByCarrier)
@@ -320,7 +320,7 @@ namespace DpsMeter.Net
                 int src = ScopeStats.CarrierSource(ck.Key);
                 CarrierCount.TryGetValue(src, out int n);
                 CarrierCount[src] = n + 1;
-                if (ck.Value.Minion) MinionOnly.Add(src);
+                if (ck.Value.Minion) HasMinionCarrier.Add(src);
             }
             foreach (var kv in st.ByCarrier)
             {
@@ -329,7 +329,7 @@ namespace DpsMeter.Net
                 // Example: a source with one carrier and no minion hit is skipped. With two
                 // carriers, or with one carrier that saw a minion hit, each of its carriers is
                 // sent.
-                if (CarrierCount[src] < 2 && !MinionOnly.Contains(src)) continue;
+                if (CarrierCount[src] < 2 && !HasMinionCarrier.Contains(src)) continue;
                 // Rows arrive in ByCarrier enumeration order, not by damage, so the 48 kept are
                 // not necessarily the largest.
                 if (sv.Carriers.Count >= MeterSnapshotMessage.MaxCarriers) break;
@@ -652,7 +652,7 @@ namespace DpsMeter.Net
 
             // v4 tail, group-wise after every player block. A message without the tail leaves the
             // carrier lists empty.
-            if ((uint)reader.Position >= (uint)reader.Length) return;
+            if (reader.Position >= (uint)reader.Length) return;
             for (int i = 0; i < players; i++)
             {
                 for (int s = 0; s < ScopeCount; s++)

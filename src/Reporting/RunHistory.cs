@@ -86,7 +86,7 @@ namespace DpsMeter.Reporting
                 sv.AvgDps = sv.Duration > 0f ? sv.Total / sv.Duration : 0f;
                 list.Add(kv.Value);
             }
-            list.Sort((a, b) => b.Scopes[0].Total.CompareTo(a.Scopes[0].Total));   // biggest total first
+            list.Sort((a, b) => b.Scopes[(int)DamageScope.Mobs].Total.CompareTo(a.Scopes[(int)DamageScope.Mobs].Total));   // biggest total first
             return list;
         }
 
