@@ -203,8 +203,7 @@ namespace DpsMeter.Ui
                 _postGame = GameOverController.instance != null && RunHistory.Places.Count > 0;
                 // The page is kept between openings, but it falls back to the whole run when the
                 // kept index is past the end of the stage list.
-                bool here = _place < RunHistory.Places.Count;
-                if (!here) _place = -1;        // the whole run, then every stage as its own page
+                if (_place >= RunHistory.Places.Count) _place = -1;        // the whole run, then every stage as its own page
                 // The height is measured once per opening, so paging between stages keeps the
                 // panel the same size.
                 if (_postGame) _histRows = HistoryRows();   // the height is read once, page to page does not resize the panel
@@ -330,8 +329,8 @@ namespace DpsMeter.Ui
             backRt.offsetMin = backRt.offsetMax = Vector2.zero;
 
             // There are six cells, one per entry in ColFrac.
-            var cells = new HGTextMeshProUGUI[6];
-            for (int c = 0; c < 6; c++)
+            var cells = new HGTextMeshProUGUI[ColFrac.Length];
+            for (int c = 0; c < ColFrac.Length; c++)
             {
                 cells[c] = Text(root, "C" + c, 15f, Head, c == 0 ? TextAlignmentOptions.Left : TextAlignmentOptions.Right);
                 PlaceCell(cells[c].rectTransform, c, 0f, RowHeight, 0f);
@@ -505,7 +504,7 @@ namespace DpsMeter.Ui
             }
             // The root is pivoted at its bottom-right, so the sized footer grows leftward from the
             // right padding.
-            root.sizeDelta = new Vector2(x, FooterHeight - 8f);
+            root.sizeDelta = new Vector2(x, group);
         }
 
         private void ShowFooter(bool log)
@@ -550,8 +549,7 @@ namespace DpsMeter.Ui
             ShowFooter(false);
             SetHeads(taken);
 
-            int r = taken ? RefreshTaken(accent) : RefreshDealt(accent);
-            FinishRows(r);
+            FinishRows(taken ? RefreshTaken(accent) : RefreshDealt(accent));
         }
 
         private void FinishRows(int r)
@@ -795,7 +793,7 @@ namespace DpsMeter.Ui
             {
                 var sv = pv.Scopes[scopeIdx];
                 // The unscoped slot only gets a block when it dealt something.
-                if (pv.NetId == uint.MaxValue && sv.Total <= 0f) continue;
+                if (pv.NetId == DamageTracker.AlliesNetId && sv.Total <= 0f) continue;
 
                 int hits = 0, crits = 0;
                 foreach (var s in sv.Sources)
@@ -813,15 +811,15 @@ namespace DpsMeter.Ui
                     Color = accent,
                     C0 = PlayerName(pv),
                     Icon = pb != null ? SourceNames.Portrait((int)pb.bodyIndex) : null,
-                    C1 = Fmt.Compact(sv.Total, out int pExp),
-                    C1Color = PanelStyle.Magnitude(pExp, false),
+                    C1 = Fmt.Compact(sv.Total, out int playerTier),
+                    C1Color = PanelStyle.Magnitude(playerTier, false),
                     C2 = Fmt.Percent(share, 0),
                     C3 = Fmt.Num(hits, 0),
                     C4 = hits > 0 ? Fmt.Percent(crits / (double)hits * 100d, 0) : "-",
                     C5 = hits > 0 ? Fmt.Compact(sv.Total / hits) : "-",
                 });
 
-                if (pv.NetId == uint.MaxValue)
+                if (pv.NetId == DamageTracker.AlliesNetId)
                 {
                     // Unscoped slot: no per-source rows. Spacer row after.
                     _lines.Add(new Line { Style = 2, Color = Dim, C0 = "", C1 = "", C2 = "", C3 = "", C4 = "", C5 = "" });
@@ -839,8 +837,8 @@ namespace DpsMeter.Ui
                         Color = Head,
                         C0 = SourceNames.Label(src.Key, pb),
                         Icon = SourceNames.Icon(src.Key, pb),
-                        C1 = Fmt.Compact(src.Damage, out int sExp),
-                        C1Color = PanelStyle.Magnitude(sExp, true),
+                        C1 = Fmt.Compact(src.Damage, out int sourceTier),
+                        C1Color = PanelStyle.Magnitude(sourceTier, true),
                         C2 = Fmt.Percent(pct, 1),
                         C3 = Fmt.Num(src.Hits, 0),
                         C4 = src.Hits > 0 ? Fmt.Percent(src.CritRate, 0) : "-",
@@ -875,7 +873,7 @@ namespace DpsMeter.Ui
             {
                 var l = _lines[i];
                 SetRow(ref _rows[r], r, l.Style, l.Color, l.C0, l.C1, l.C2, l.C3, l.C4, l.C5, l.Icon,
-                    l.Style == 2 ? (Color?)null : l.C1Color);
+                    l.Style == 2 ? null : l.C1Color);
                 SetBy(ref _rows[r], l);
             }
 
@@ -927,7 +925,7 @@ namespace DpsMeter.Ui
                 string c0 = what == attacker || attacker == "Unknown" ? what : attacker + "  ·  " + what;
                 // Only the top row, and only when not scrolled, counts as the latest hit.
                 bool recent = r == 0 && _scroll == 0;
-                string amount = Fmt.Compact(ev.Damage, out int tExp);
+                string amount = Fmt.Compact(ev.Damage, out int hitTier);
                 SetRow(ref _rows[r], r, 1, recent ? accent : Head,
                     c0,
                     amount,
@@ -936,7 +934,7 @@ namespace DpsMeter.Ui
                     ev.Crit ? "crit" : "",
                     Ago(now - ev.Time),
                     SourceNames.Portrait(ev.AttackerBody) ?? SourceNames.Icon(ev.SourceKey, null),
-                    PanelStyle.Magnitude(tExp, !recent));
+                    PanelStyle.Magnitude(hitTier, !recent));
             }
 
             if (r == 0)
@@ -993,7 +991,7 @@ namespace DpsMeter.Ui
                 // The text starts 21 px in on header rows and 43 px in on source rows.
                 float textOffset = iconOffset + IconSize + IconGap;   // the text column stays clear of the face
 
-                for (int c = 0; c < 6; c++)
+                for (int c = 0; c < ColFrac.Length; c++)
                 {
                     row.Cells[c].fontSize = fontSize;
                     PlaceCell(row.Cells[c].rectTransform, c, 0f, RowHeight, c == 0 ? textOffset : 0f);
@@ -1016,7 +1014,7 @@ namespace DpsMeter.Ui
             }
 
             string[] cells = { c0, c1, c2, c3, c4, c5 };
-            for (int c = 0; c < 6; c++)
+            for (int c = 0; c < ColFrac.Length; c++)
             {
                 // The first cell takes the row's colour; on source rows the rest take Head.
                 Color cellColor = c == 0 ? color : (style == 1 ? Head : color);

@@ -73,7 +73,7 @@ public sealed class DpsPanel : MonoBehaviour
         public Color Cache3Color;
     }
 
-    private UnityEngine.UI.Image _strip;     // recolours with the view
+    private Image _strip;     // recolours with the view
     private RectTransform _bar;              // footer strip holding the key bar
     private BarGroup[] _barGroups;
     /// <summary>
@@ -278,7 +278,7 @@ public sealed class DpsPanel : MonoBehaviour
         _lab3.text = "Total";
 
         // Column labels share the line with the team figure.
-        _w3 = _w2 = _w1 = (width - 20f) * ColumnFrac;
+        _w3 = _w2 = _w1 = (width - 2 * Pad) * ColumnFrac;
         LayoutColumns(_lab1.rectTransform, _lab2.rectTransform, _lab3.rectTransform, width, -HeaderHeight, LabelRowHeight);
 
         _rows = new Row[MaxRows];
@@ -476,7 +476,7 @@ public sealed class DpsPanel : MonoBehaviour
             // The baseline is the wider of the widest figure and the widest percent at the
             // player-row size, plus 6. Every non-empty column starts at least this wide.
             _baseline = Mathf.Max(Measure(_rows[0].C3, WidestFigure),
-                Measure(_rows[0].C3, WidestPercent)) + 6f;
+                Measure(_rows[0].C3, WidestPercent)) + ColumnPad;
         }
 
         float want1 = 0f, want2 = 0f, want3 = 0f;
@@ -497,7 +497,7 @@ public sealed class DpsPanel : MonoBehaviour
         want3 = active == 0 ? _baseline : Fit(want3, _w3);
         // Width cap for the three columns together. At width 300, (300 - 20) * 0.62 = 173.6. If
         // the columns want 200, each is scaled by 0.868, keeping their proportions.
-        float cap = (width - 20f) * 0.62f;
+        float cap = (width - 2 * Pad) * 0.62f;
         float sum = want1 + want2 + want3;
         if (sum > cap && sum > 0f)
         {
@@ -531,7 +531,7 @@ public sealed class DpsPanel : MonoBehaviour
             return 0f;
         // A column is at least baseline wide, its content plus 6, and 26. It never gets narrower
         // than it already is. For example, measured 30 with baseline 45 and current 50 gives 50.
-        float floor = Mathf.Max(_baseline, measured + 6f);
+        float floor = Mathf.Max(_baseline, measured + ColumnPad);
         if (floor < ColumnMin)
             floor = ColumnMin;
         return Mathf.Max(floor, current);
@@ -554,7 +554,7 @@ public sealed class DpsPanel : MonoBehaviour
     /// none, which leaves the row without the mark.</summary>
     private static Sprite PortraitFor(MeterView.PlayerView pv, CharacterBody body, MeterView.ScopeView sv)
     {
-        if (pv.NetId == uint.MaxValue)
+        if (pv.NetId == DamageTracker.AlliesNetId)
             return sv.Sources.Count > 0 ? SourceNames.Icon(sv.Sources[0].Key, null) : null;
         return body != null ? SourceNames.Portrait((int)body.bodyIndex) : null;
     }
@@ -682,7 +682,7 @@ public sealed class DpsPanel : MonoBehaviour
             MeterView.ScopeView sv = pv.Scopes[scope];
             // The allies row is dropped when the team total is zero or its share is under 2%. It
             // never opens a breakdown (see below).
-            if (pv.NetId == uint.MaxValue && (grandTotal <= 0f
+            if (pv.NetId == DamageTracker.AlliesNetId && (grandTotal <= 0f
                 || sv.Total / grandTotal < AlliesMinShare))
                 continue;
             NetworkUser user = PlayerLookup.FindNetworkUser(pv.NetId);
@@ -712,11 +712,11 @@ public sealed class DpsPanel : MonoBehaviour
             active++;
             y += RowHeight;
 
-            if (pv.NetId == uint.MaxValue || perPlayer == 0
+            if (pv.NetId == DamageTracker.AlliesNetId || perPlayer == 0
                 || _expand == Expand.OwnOnly && !(user != null && user.isLocalPlayer))
                 continue;
             int shown = 0;
-            int total = sv.Sources.Count;
+            int sourceCount = sv.Sources.Count;
             foreach (var r in sv.Sources)
             {
                 if (active >= budget || shown >= perPlayer) break;
@@ -735,10 +735,10 @@ public sealed class DpsPanel : MonoBehaviour
             }
             // "N more" is added only when sources were cut and a row is still free. It uses the
             // shorter note height.
-            if (total > shown && active < budget)
+            if (sourceCount > shown && active < budget)
             {
                 SetRow(ref _rows[active], active, 3, width,
-                    HintColor, (total - shown) + " more", "", "", "",
+                    HintColor, (sourceCount - shown) + " more", "", "", "",
                     HintColor, HintColor, HintColor, null, y);
                 active++;
                 y += NoteHeight;
@@ -1066,7 +1066,7 @@ public sealed class DpsPanel : MonoBehaviour
     /// colour of its top source's body.</summary>
     private static Color NameColorFor(MeterView.PlayerView pv, MeterView.ScopeView sv)
     {
-        if (pv.NetId != uint.MaxValue)
+        if (pv.NetId != DamageTracker.AlliesNetId)
             return PlayerColor(pv.NetId);
         if (sv.Sources.Count == 0)
             return NameColor;

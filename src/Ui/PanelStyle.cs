@@ -42,9 +42,9 @@ namespace DpsMeter.Ui
         /// <summary>Title/background tint for the active view.</summary>
         public static Color Title(Tracking.ViewMode m) => m switch
         {
-            Tracking.ViewMode.Boss  => (Color)new Color32(0xE7, 0x54, 0x3A, 0xFF),
+            Tracking.ViewMode.Boss  => new Color32(0xE7, 0x54, 0x3A, 0xFF),
             Tracking.ViewMode.Taken => new Color(1f, 0.78f, 0.32f),
-            _ => (Color)new Color32(0xED, 0xED, 0xED, 0xFF),
+            _ => new Color32(0xED, 0xED, 0xED, 0xFF),
         };
 
         /// Mobs uses the plain strip; the other views get a faint tint of their title colour.
@@ -123,13 +123,13 @@ namespace DpsMeter.Ui
         public static UnityEngine.UI.Image Chrome(RectTransform panel, float headerHeight)
         {
             var top = new Vector2(0f, 1f);
-            var send = new Vector2(1f, 1f);
+            var topRight = new Vector2(1f, 1f);
 
             var header = Fill(panel, "Strip", Strip);
-            Stretch(header, top, send, 0f, -headerHeight, 0f, 0f);
+            Stretch(header, top, topRight, 0f, -headerHeight, 0f, 0f);
             // A one-pixel line along the bottom edge of the header, from -headerHeight to
             // -headerHeight + 1.
-            Stretch(Fill(panel, "StripLine", StripLine), top, send, 0f, -headerHeight, 0f, -headerHeight + 1f);
+            Stretch(Fill(panel, "StripLine", StripLine), top, topRight, 0f, -headerHeight, 0f, -headerHeight + 1f);
             Frame(panel);
 
             return header.GetComponent<UnityEngine.UI.Image>();
@@ -138,16 +138,16 @@ namespace DpsMeter.Ui
         public static void Frame(RectTransform panel)
         {
             var top = new Vector2(0f, 1f);
-            var send = new Vector2(1f, 1f);
+            var topRight = new Vector2(1f, 1f);
             var bottom = new Vector2(0f, 0f);
             var br = new Vector2(1f, 0f);
 
-            Stretch(Fill(panel, "FrameTop", FrameLine), top, send, 0, -1, 0, 0);
+            Stretch(Fill(panel, "FrameTop", FrameLine), top, topRight, 0, -1, 0, 0);
             Stretch(Fill(panel, "FrameBottom", FrameLine), bottom, br, 0, 0, 0, 1);
             // The side lines stop one pixel short at top and bottom, so translucent corners aren't
             // drawn twice and don't look darker.
             Stretch(Fill(panel, "FrameLeft", FrameLine), bottom, top, 0, 1, 1, -1);
-            Stretch(Fill(panel, "FrameRight", FrameLine), br, send, -1, 1, 0, -1);
+            Stretch(Fill(panel, "FrameRight", FrameLine), br, topRight, -1, 1, 0, -1);
         }
 
         /// A two-tone keycap. The face leaves one pixel of edge showing at the top and sides; the letter sits on it, not in it.
