@@ -9,7 +9,7 @@ using Xunit;
 namespace DpsMeter.Tests;
 
 /// <summary>A run played through the example: the meter panel, the detail screen, damage taken,
-/// the console commands and dumps, and the resets (issue 3).</summary>
+/// the console commands and dumps, and the resets.</summary>
 public class MeterTests
 {
     private static readonly string[] Start =

@@ -11,7 +11,7 @@ using Xunit;
 namespace DpsMeter.Tests;
 
 /// <summary>A run written or shown after the fact: the session reports, the run export and the
-/// run log on the results screen (issue 5).</summary>
+/// run log on the results screen.</summary>
 public class ReportTests
 {
     /// <summary>Two players on stage 1 with mobs, a hit taken and a boss fight, then stage 2, as a
